@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
 using System.Xml;
 using MixCommon;
 
@@ -171,6 +173,16 @@ namespace MixHardware
                 IdaxIncompatibleException.Test(MinDeviceConfigVersion, this);
                 String dummy;
                 SendRequest("#sys.setserial=" + serial, out dummy);
+            }
+
+            public override String AmxUpdate(String fileName, BackgroundWorker backgroundWorker)
+            {
+                return amx.Update(fileName, backgroundWorker);
+            }
+
+            public override String AmxUpdate(Stream stream, BackgroundWorker backgroundWorker)
+            {
+                return amx.Update(stream, backgroundWorker);
             }
 
             public override List<string> GetSerialPorts()

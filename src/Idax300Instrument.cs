@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
 using System.Xml;
 using MixCommon;
 
@@ -76,6 +78,19 @@ namespace MixHardware
 
 
             public override Xvu Xvu { get { return vax; } }
+
+            /// <summary>
+            /// This model has no AMX module.
+            /// </summary>
+            public override String AmxUpdate(String fileName, BackgroundWorker backgroundWorker)
+            {
+                throw new NotSupportedException();
+            }
+
+            public override String AmxUpdate(Stream stream, BackgroundWorker backgroundWorker)
+            {
+                throw new NotSupportedException();
+            }
 
             public override List<string> GetSerialPorts()
             {

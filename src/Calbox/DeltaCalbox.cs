@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using MixHardware.Delta;
-using Xvu = MixHardware.Idax300.Xvu.Xvu;
+using Xvu = MixHardware.Xvu;
 using System.Xml.XPath;
 using System.IO;
 using System.Globalization;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using MixHardware.Delta;
-using Xvu = MixHardware.Idax300.Xvu.Xvu;
+using Xvu = MixHardware.Xvu;
 using System.Xml;
 using System.Xml.XPath;
 using System.IO;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using MixCommon;
-using Xvu = MixHardware.Idax300.Xvu.Xvu;
+using Xvu = MixHardware.Xvu;
 using System.Xml.XPath;
 using System.Xml;
 using System.Globalization;

@@ -133,7 +133,7 @@ namespace MixHardware
 
                 if (trip)
                 {
-                    if (!intlck) throw new DeltaInterlockException();
+                    if (intlck) throw new DeltaInterlockException();
                     throw new DeltaTrippedException();
                 }
             }

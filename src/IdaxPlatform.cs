@@ -856,6 +856,15 @@ namespace MixHardware
             {
             }
 
+            try
+            {
+                if (eedata)
+                    data.EeData = ReadEeData();
+            }
+            catch (IdaxIncompatibleException)
+            {
+            }
+
             return data;
         }
 
@@ -986,6 +995,8 @@ namespace MixHardware
                 SetIPConfig(flashData.IpAddress, flashData.IpNetmask, flashData.IpGateway);
                 SetEthConfig(flashData.MacAddress);
                 SetIdax206(flashData.IsIdax206);
+                if (flashData.EeData != null)
+                    WriteEeData(flashData.EeData);
             }
         }
 

@@ -116,8 +116,6 @@ namespace MixHardware.Calbox
         {
             CheckDevice();
 
-            // When reading fails here the document stays null, unlike DeltaCalbox, and the next
-            // line then throws.
             if (CalboxXmlDoc == null)
             {
                 try
@@ -129,6 +127,8 @@ namespace MixHardware.Calbox
                 }
                 catch (Exception)
                 {
+                    // An unreadable unit gives an empty document, as in DeltaCalbox.
+                    CalboxXmlDoc = new XmlDocument();
                 }
             }
 

@@ -245,11 +245,12 @@ namespace MixHardware.Calbox
         }
 
         /// <summary>
-        /// Reports success without writing anything.
+        /// Saves the data to the default file.
         /// </summary>
         /// <returns>Always true.</returns>
         public override bool Save()
         {
+            Save(null);
             return true;
         }
 

@@ -41,8 +41,9 @@ namespace MixHardware
         /// <returns></returns>
         public string Update(string fileName, BackgroundWorker updater)
         {
-            Stream stream = new FileStream(fileName, FileMode.Open);
-            return Update(stream, updater);
+            // The file is closed afterwards, so the next module can open it too.
+            using (Stream stream = new FileStream(fileName, FileMode.Open))
+                return Update(stream, updater);
         }
 
         /// <summary>

@@ -163,7 +163,14 @@ namespace MixHardware.Stubs
                 Received.Add(request);
                 if (Silent)
                     return;
-                reply = Reply(request, data);
+                try
+                {
+                    reply = Reply(request, data);
+                }
+                catch (Exception)
+                {
+                    reply = Nak("bad request");
+                }
             }
             if (reply != null)
                 Send(reply);

@@ -111,11 +111,17 @@ namespace MixHardware
         public void SendRequest(string request, out string reply, int timeout)
         {
             // The port timeout is shared by every request, so the old value is put back
-            // afterwards; if the request throws, the new timeout stays set.
+            // afterwards, also when the request throws.
             int oldtimeout = serialPort.ReadTimeout;
             serialPort.ReadTimeout = timeout;
-            SendRequest(request, out reply);
-            serialPort.ReadTimeout = oldtimeout;
+            try
+            {
+                SendRequest(request, out reply);
+            }
+            finally
+            {
+                serialPort.ReadTimeout = oldtimeout;
+            }
         }
 
         public void SendRequest(string request, out List<string> reply, int timeout)
@@ -126,9 +132,15 @@ namespace MixHardware
             int write_timeout = serialPort.WriteTimeout;
             serialPort.ReadTimeout = timeout;
             serialPort.WriteTimeout = timeout;
-            SendRequest(request, out reply);
-            serialPort.ReadTimeout = read_timeout;
-            serialPort.WriteTimeout = write_timeout;
+            try
+            {
+                SendRequest(request, out reply);
+            }
+            finally
+            {
+                serialPort.ReadTimeout = read_timeout;
+                serialPort.WriteTimeout = write_timeout;
+            }
         }
 
         /// <summary>
@@ -486,8 +498,8 @@ namespace MixHardware
                 doc.Load(stream);
 
                 // then other exceptions for bad format will not be thrown
-                XmlNode dateNode = doc.DocumentElement.SelectSingleNode("N[@n='Calibration']/V[@n='Date']");
-                XmlNode timeNode = doc.DocumentElement.SelectSingleNode("N[@n='Calibration']/V[@n='Time']");
+                XmlNode dateNode = doc.DocumentElement.SelectSingleNode("N[@n='Calibration']/V[@n='Date'] | TimeStamp/Date");
+                XmlNode timeNode = doc.DocumentElement.SelectSingleNode("N[@n='Calibration']/V[@n='Time'] | TimeStamp/Time");
 
                 ReadXmlSerial(doc);
 
@@ -1297,9 +1309,9 @@ namespace MixHardware
             {
                 int oldReadTimeout = serialPort.ReadTimeout;
                 // The short timeout lets the two reply lines be read without a long wait; the read
-                // timeout is not put back afterwards.
-                serialPort.ReadTimeout = 100;
+                // timeout is put back before returning or throwing.
                 WriteLine(command);
+                serialPort.ReadTimeout = 100;
 
                 string line_one = null, line_two;
                 try
@@ -1312,6 +1324,10 @@ namespace MixHardware
                         throw new IdaxNakException(command, "Unknown reply");
                 }
                 catch (TimeoutException) { }
+                finally
+                {
+                    serialPort.ReadTimeout = oldReadTimeout;
+                }
 
                 if (line_one != null && line_one.Trim().ToUpper().StartsWith("#REBOOT"))
                 {

@@ -26,6 +26,9 @@ namespace MixHardware.Tests
         public void Job13_AnswersItsOwnCalls()
         {
             Assert.True(cdax.IsAlive());
+            unit.Silent = true;
+            Assert.False(cdax.IsAlive());
+            unit.Silent = false;
             cdax.SetControlBoxSerial("CX-5");
             Assert.Equal("CX-5", cdax.GetControlBoxSerial());
             unit.Received.Clear();
@@ -39,11 +42,7 @@ namespace MixHardware.Tests
             Assert.Equal("2026-03-05", cdax.CalibrationDoc.SelectSingleNode("/Calibration/TimeStamp/Date").InnerText);
             Assert.Equal("14:07:09", cdax.CalibrationDoc.SelectSingleNode("/Calibration/TimeStamp/Time").InnerText);
             Assert.Equal(1, cdax.CalibrationDoc.SelectNodes("//Date").Count);
-
-            // Last, as IsAlive leaves its short timeout set when it fails.
-            unit.Silent = true;
-            Assert.False(cdax.IsAlive());
-            unit.Silent = false;
+            Assert.Equal(new DateTime(2026, 3, 5, 14, 7, 9), cdax.CalibrateDate);
         }
 
         [Fact]

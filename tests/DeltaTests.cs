@@ -49,11 +49,10 @@ namespace MixHardware.Tests
             Assert.Equal("#foo.bar?", nak.Request);
             Assert.Equal("unknown command", nak.Error);
 
-            // A timed-out request leaves its timeout set, so it is the port's usual 2000 ms.
             unit.Silent = true;
             try
             {
-                Assert.Throws<NonFatalException>(() => delta.SendRequest("#IDN?", 2000));
+                Assert.Throws<NonFatalException>(() => delta.SendRequest("#IDN?", 200));
             }
             finally
             {

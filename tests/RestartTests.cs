@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -42,6 +43,35 @@ namespace MixHardware.Tests
             delta.BootloaderSRecord(file, IdaxPlatform.SRecType.Fpga, worker);
             Assert.Equal("fpga", unit.BootMode);
             File.Delete(file);
+        }
+
+        [Fact]
+        public void RestartAndFailedTimedRequestsPutTheReadTimeoutBack()
+        {
+            delta.Restart();
+            delta.WaitForRestart();
+            unit.Silent = true;
+            try
+            {
+                AssertNextRequestWaitsTheUsualTimeout();
+                string reply;
+                Assert.Throws<NonFatalException>(() => delta.SendRequest("#IDN?", out reply, 100));
+                AssertNextRequestWaitsTheUsualTimeout();
+                List<string> lines;
+                Assert.Throws<NonFatalException>(() => delta.SendRequest("#IDN?", out lines, 100));
+                AssertNextRequestWaitsTheUsualTimeout();
+            }
+            finally
+            {
+                unit.Silent = false;
+            }
+        }
+
+        private void AssertNextRequestWaitsTheUsualTimeout()
+        {
+            var clock = Stopwatch.StartNew();
+            Assert.Throws<NonFatalException>(() => delta.SendRequest("#IDN?"));
+            Assert.True(clock.ElapsedMilliseconds >= 1000, clock.ElapsedMilliseconds + " ms");
         }
 
         [Fact]

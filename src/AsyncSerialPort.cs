@@ -23,6 +23,12 @@ namespace MixHardware
         private bool success;
 
         /// <summary>
+        /// Set under the lock when the wait ended without a result, so a late Open closes the port
+        /// again.
+        /// </summary>
+        private bool timedOut;
+
+        /// <summary>
         /// The lock used to synchronize threads.
         /// </summary>
         private object openLock = new object();
@@ -46,17 +52,22 @@ namespace MixHardware
         /// </summary>
         public void OpenAsync()
         {
-            // The handler is added on every call, so a second call on the same port would run Open
-            // once per subscription.
+            // Each call has its own worker, which runs Open once, and the results of an earlier
+            // call are cleared, so each call reports its own.
+            openWorker = new BackgroundWorker();
             openWorker.DoWork += openWorker_DoWork;
+            openException = null;
+            success = false;
+            timedOut = false;
 
             openWorker.RunWorkerAsync();
 
             lock (openLock)
             {
-                // Waits at most one second for the worker to pulse; a timeout is told apart only
-                // by success still being false.
+                // Waits at most one second for the worker to pulse; a timeout is told apart by
+                // neither result being set.
                 Monitor.Wait(openLock, 1000);
+                timedOut = !success && openException == null;
             }
 
             if (openException != null)
@@ -67,7 +78,7 @@ namespace MixHardware
             
             // No exception and no success means Open has not finished in time; the port is closed
             // and a timeout is reported.
-            if  (!success)
+            if  (timedOut)
             {
                 Close();
                 throw new IdaxTimeoutException();
@@ -90,6 +101,9 @@ namespace MixHardware
             // thread sees them once it wakes.
             lock ( openLock)
             {
+                // The caller has already reported a timeout, so the port it gave up on is closed.
+                if (timedOut)
+                    Close();
                 Monitor.Pulse(openLock);
             }
         }

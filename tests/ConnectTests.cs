@@ -89,13 +89,17 @@ namespace MixHardware.Tests
         public void Job15_OpensAPortWithinASecond()
         {
             using (var unit = new InstrumentStandIn("delta4", "2.0-600"))
-            using (var port = new AsyncSerialPort(unit.PortName, 921600, Parity.None, 8, StopBits.One))
+            using (var port = new AsyncSerialPort("/dev/ttyMissing", 921600, Parity.None, 8, StopBits.One))
             {
+                Assert.Throws<IOException>(() => port.OpenAsync());
+                // Each call reports its own result and opens the port once.
+                port.PortName = unit.PortName;
+                port.OpenAsync();
+                Assert.True(port.IsOpen);
+                port.Close();
                 port.OpenAsync();
                 Assert.True(port.IsOpen);
             }
-            using (var missing = new AsyncSerialPort("/dev/ttyMissing", 921600, Parity.None, 8, StopBits.One))
-                Assert.Throws<IOException>(() => missing.OpenAsync());
         }
     }
 }

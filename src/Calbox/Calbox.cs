@@ -25,7 +25,7 @@ namespace MixHardware.Calbox
 
         /// <summary>
         /// Cached device XML; Load returns early when it is already set, so it acts as the marker
-        /// of a done read.
+        /// of a successful read.
         /// </summary>
         public XmlDocument CalboxXmlDoc { get; protected set; }
 

@@ -134,7 +134,7 @@ namespace MixHardware.Calbox
             // when data was already loaded.
             CheckDevice();
 
-            // Data is read from the device only once per instance; later calls keep the values
+            // Data is read from the device until a read succeeds; later calls keep the values
             // already held in the gates.
             if (CalboxXmlDoc != null)
                 return;
@@ -207,6 +207,7 @@ namespace MixHardware.Calbox
             }
             catch (CalibrationBoxException ex)
             {
+                CalboxXmlDoc = null;
                 // Rethrowing with "throw ex" resets the stack trace to this point.
                 throw ex;
             }
@@ -222,6 +223,7 @@ namespace MixHardware.Calbox
             // already hold new values.
             if (firstEx != null)
             {
+                CalboxXmlDoc = null;
                 throw new Exception("Failed to read data from calibration box.", firstEx);
             }
         }
@@ -243,10 +245,10 @@ namespace MixHardware.Calbox
                     CalboxXmlDoc = new XmlDocument();
                     CalboxXmlDoc.Load(mem);
                 }
-                catch (Exception)
+                catch (InvalidDataException)
                 {
-                    // An unreadable device gives an empty document, which is then rebuilt from
-                    // scratch below.
+                    // A device without calibration data gives an empty document, which is then
+                    // rebuilt from scratch below; other read failures are thrown.
                     CalboxXmlDoc = new XmlDocument();
                 }
             }

@@ -92,6 +92,7 @@ namespace MixHardware.Calbox
             }
             catch (CalibrationBoxException ex)
             {
+                CalboxXmlDoc = null;
                 throw ex;
             }
             catch (Exception ex)
@@ -104,6 +105,7 @@ namespace MixHardware.Calbox
 
             if (firstEx != null)
             {
+                CalboxXmlDoc = null;
                 throw new Exception("Failed to read calibration data from High Voltage unit.", firstEx);
             }
         }
@@ -125,9 +127,9 @@ namespace MixHardware.Calbox
                     CalboxXmlDoc = new XmlDocument();
                     CalboxXmlDoc.Load(mem);
                 }
-                catch (Exception)
+                catch (InvalidDataException)
                 {
-                    // An unreadable unit gives an empty document, as in DeltaCalbox.
+                    // A unit without calibration data gives an empty document, as in DeltaCalbox.
                     CalboxXmlDoc = new XmlDocument();
                 }
             }

@@ -47,8 +47,8 @@ namespace MixHardware
             if (!Equals(IpGateway, data.IpGateway)) return false;
             if (!Equals(MacAddress, data.MacAddress)) return false;
             if ((EeData == null) && (data.EeData == null)) return true;
-            // A StringBuilder comparison matches content and capacity, not just text.
-            if ((EeData == null) || !EeData.Equals(data.EeData)) return false;
+            // The EEPROM text is compared, not the builders, whose capacities may differ.
+            if ((EeData == null) || (data.EeData == null) || EeData.ToString() != data.EeData.ToString()) return false;
 
             return true;
         }

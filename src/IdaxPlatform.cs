@@ -69,9 +69,14 @@ namespace MixHardware
                 WriteLine(command);
                 do
                 {
-                    // Lines before the ack, including any data, are read and dropped; a reply that
-                    // never starts with the ack tag ends only when ReadLine times out.
+                    // Lines before the ack, including any data, are read and dropped; a nak is
+                    // thrown as in SendRequest.
                     line = ReadLine();
+                    if (line.IndexOf(NakReply) == 0)
+                    {
+                        DiscardReadBuffer();
+                        IdaxNakException.Throw(command, line.Substring(NakReply.Length).Trim());
+                    }
                 } while (line.IndexOf(AckReply) != 0);
             }
         }
@@ -200,10 +205,9 @@ namespace MixHardware
                                 // The buffer is cleared before throwing so a later request does
                                 // not read the rest of this reply.
                                 DiscardReadBuffer();
-                                // This substring assumes the line starts with the nak tag; when
-                                // the tag sits inside the line, the error text is the line from
-                                // its fourth character on.
-                                string error = cr_line.Substring(NakReply.Length).Trim();
+                                // The error text follows the nak tag, wherever it sits in the
+                                // line.
+                                string error = cr_line.Substring(cr_line.IndexOf(NakReply) + NakReply.Length).Trim();
                                 IdaxNakException.Throw(request, error);
                             }
                             else
@@ -574,11 +578,10 @@ namespace MixHardware
             settings.IndentChars = " ";
             settings.NewLineChars = "\r\n";
             settings.NewLineHandling = NewLineHandling.Replace;
-            // A UTF-8 encoding without a BOM is set here; the StreamWriter's own encoding also
-            // affects what bytes are written.
+            // A UTF-8 encoding without a BOM is set here, and the StreamWriter takes it too.
             settings.Encoding = new UTF8Encoding(false);
             MemoryStream stream = new MemoryStream();
-            StreamWriter sw = new StreamWriter(stream, Encoding.UTF8);
+            StreamWriter sw = new StreamWriter(stream, settings.Encoding);
             XmlWriter xw = XmlWriter.Create(sw, settings);
             doc.Save(xw);
             xw.Close();
@@ -659,9 +662,8 @@ namespace MixHardware
 
         public MeasResults DspMeas(double integrationTimeSeconds)
         {
-            // The cast applies to the sum before the multiply, so fractions are dropped: 1.5 s
-            // gives (int)3.5 * 1000 = 3000 ms.
-            int timeout = (int)(integrationTimeSeconds + 2) * 1000;
+            // Two seconds are added to the integration time: 1.5 s gives 3500 ms.
+            int timeout = (int)((integrationTimeSeconds + 2) * 1000);
             return DspMeas(integrationTimeSeconds, timeout);
         }
 
@@ -842,6 +844,8 @@ namespace MixHardware
                 }
                 catch (Exception)
                 {
+                    if (!ignoreErrors)
+                        throw;
                 }
             }
 
@@ -1241,11 +1245,13 @@ namespace MixHardware
                     {
                         RegistryKey dev = ftdibus.OpenSubKey(device + "\\0000\\Device Parameters");
                         portNames.Add((string)dev.GetValue("PortName"));
+                        dev.Close();
                     }
                     catch (Exception)
                     {
                     }
                 }
+                ftdibus.Close();
             }
             catch (Exception)
             {
@@ -1272,6 +1278,7 @@ namespace MixHardware
                     {
                     }
                 }
+                hardware.Close();
             }
             catch (Exception)
             {

@@ -229,7 +229,7 @@ namespace MixHardware
                         settings.NewLineHandling = NewLineHandling.Replace;
                         settings.Encoding = new System.Text.UTF8Encoding(false);
                         MemoryStream memart = new MemoryStream();
-                        StreamWriter sw = new StreamWriter(memart, Encoding.UTF8);
+                        StreamWriter sw = new StreamWriter(memart, settings.Encoding);
                         #region Write XML to file
                         XmlWriter xw = XmlWriter.Create(sw, settings);
                         doc.Save(xw);
@@ -291,14 +291,15 @@ namespace MixHardware
                         XmlDocument doc = new XmlDocument();
                         try
                         {
-                                // Any read failure (no memory, bad XML, checksum mismatch) is
-                                // ignored, so defaults merge into an empty document.
+                                // Only a unit without calibration data gives an empty document
+                                // for the defaults; other read failures are thrown, so existing
+                                // calibration is not replaced.
                                 string res = ReadCalibration();
                                 MemoryStream m = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(res));
                                 doc = new System.Xml.XmlDocument();
                                 doc.Load(m);
                         }
-                        catch (Exception)
+                        catch (InvalidDataException)
                         { }
 
                         // If the type cannot be determined, GetConfig throws and nothing is

@@ -48,6 +48,7 @@ namespace MixHardware.Tests
             var nak = Assert.Throws<IdaxNakException>(() => delta.SendRequest("#foo.bar?"));
             Assert.Equal("#foo.bar?", nak.Request);
             Assert.Equal("unknown command", nak.Error);
+            Assert.Equal("unknown command", Assert.Throws<IdaxNakException>(() => delta.SendCommand("#foo.bar")).Error);
 
             unit.Silent = true;
             try
@@ -158,6 +159,9 @@ namespace MixHardware.Tests
             Assert.Equal(IPAddress.Parse("10.1.2.3"), snapshot.IpAddress);
             Assert.Equal(IPAddress.Parse("10.1.2.1"), snapshot.IpGateway);
             Assert.Equal("AQID", snapshot.EeData.ToString());
+            FlashData again = delta.ReadFlash(true, false);
+            again.EeData = new StringBuilder("AQID", 4096);
+            Assert.True(snapshot.Equals(again));
             Assert.Contains(Directory.GetFiles(MixPath.LogDirectory, "cal-backup-2 *.txt"), f => File.ReadAllText(f) == "two");
 
             unit.StoreFile(1, "changed");
@@ -170,8 +174,19 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void FlashChecksumMismatchThrowsUnlessIgnored()
+        public void FlashReadErrorsThrowUnlessIgnored()
         {
+            unit.FileSize = 0;
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => delta.ReadFlash(false, false));
+                Assert.Empty(delta.ReadFlash(false, true).Memory);
+            }
+            finally
+            {
+                unit.FileSize = 65536;
+            }
+
             delta.WriteFlash("good", 3);
             unit.Files[3] = "flipped";
             try
@@ -259,6 +274,13 @@ namespace MixHardware.Tests
             crb.Memory = new byte[0];
             delta.Xvu.SaveDefaultXml();
             Assert.Contains("<TR>1</TR>", delta.Xvu.ReadCalibration());
+            Assert.Equal((byte)'<', crb.Memory[0]);
+            // A checksum mismatch keeps the unit's calibration instead of replacing it by defaults.
+            crb.Memory = Encoding.UTF8.GetBytes("<Calibration><!--?--></Calibration>");
+            crb.Memory[17] = 0xff;
+            byte[] kept = crb.Memory;
+            Assert.Equal("MD5 checksum error.", Assert.ThrowsAny<Exception>(() => delta.Xvu.SaveDefaultXml()).Message);
+            Assert.Same(kept, crb.Memory);
 
             crb.Climate["humid"][0] = 75;
             Xvu.ClimateData temp, humid, transformer;
@@ -362,6 +384,15 @@ namespace MixHardware.Tests
             var hvu = new DeltaHvu(delta);
             hvu.Load();
             Assert.Equal(3, hvu.TR);
+
+            // Data that fails its checksum is not replaced by a save.
+            crb.Memory = Encoding.UTF8.GetBytes("<Calibration><!--?--></Calibration>");
+            crb.Memory[17] = 0xff;
+            byte[] kept = crb.Memory;
+            Assert.ThrowsAny<Exception>(() => new DeltaHvu(delta).Save());
+            crb.Config = 0xa1;
+            Assert.ThrowsAny<Exception>(() => new DeltaCalbox(delta).Save());
+            Assert.Same(kept, crb.Memory);
         }
 
         [Fact]
@@ -372,7 +403,21 @@ namespace MixHardware.Tests
             crb.Config = 0xa1;
             Assert.Equal("Device connected is not a High Voltage Unit.", Assert.Throws<UnknownCalboxException>(() => new DeltaHvu(delta).Save()).Message);
             delta.Xvu.WriteCalibration("<Calibration/>");
-            Assert.Equal("Calibration box data is not valid.", Assert.Throws<CalibrationBoxException>(() => new DeltaCalbox(delta).Load()).Message);
+            var box = new DeltaCalbox(delta);
+            Assert.Equal("Calibration box data is not valid.", Assert.Throws<CalibrationBoxException>(() => box.Load()).Message);
+            // A failed load is not kept, so the next one reads the unit again.
+            crb.Memory = new byte[0];
+            delta.Xvu.SaveDefaultXml();
+            DeltaCalbox.R3.Value = 0;
+            box.Load();
+            Assert.Equal(820, DeltaCalbox.R3.Value);
+
+            crb.Config = 0xa0;
+            var hvu = new DeltaHvu(delta);
+            Assert.ThrowsAny<Exception>(() => hvu.Load());
+            delta.Xvu.WriteCalibration("<Calibration><Transformer><TR>4</TR></Transformer></Calibration>");
+            hvu.Load();
+            Assert.Equal(4, hvu.TR);
         }
     }
 }

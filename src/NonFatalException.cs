@@ -9,6 +9,6 @@ namespace MixHardware
         /// </summary>
         public override string Message { get { return (base.Message == null) ? Properties.Resources.TaskException : base.Message; } }
         public NonFatalException(String message) : base(message) { }
-        public NonFatalException() : base() { }
+        public NonFatalException() : base(Properties.Resources.TaskException) { }
     }
 }

@@ -262,9 +262,9 @@ namespace MixHardware.Calbox
         {
             if (String.IsNullOrEmpty(fileName))
             {
-                // The relative Data folder is chosen only when a file named IdaxCalbox.xml exists
-                // in the current directory and none exists in the shared folder.
-                if (File.Exists(DefaultFile) && !DefaultFileExists())
+                // The relative Data folder is chosen only when IdaxCalbox.xml exists there and none
+                // exists in the shared folder, as Load chooses it.
+                if (File.Exists("Data" + Path.DirectorySeparatorChar + DefaultFile) && !DefaultFileExists())
                 {
                     string dirName = "Data" + Path.DirectorySeparatorChar;
                     fileName = dirName + DefaultFile;
@@ -289,8 +289,7 @@ namespace MixHardware.Calbox
 
 
             XmlElement serial = doc.CreateElement("Serial");
-            // InnerXml parses the serial as markup, so characters such as < or & make it throw.
-            serial.InnerXml = this.Serial;
+            serial.InnerText = this.Serial;
             root.AppendChild(serial);
 
             XmlElement resistance;
@@ -317,11 +316,10 @@ namespace MixHardware.Calbox
             settings.IndentChars = "\t";
             settings.NewLineChars = "\r\n";
             settings.NewLineHandling = NewLineHandling.Replace;
-            // The writer settings ask for no BOM, but the output goes through a StreamWriter,
-            // which sets its own encoding.
+            // The StreamWriter takes the settings' encoding, so no BOM is written.
             settings.Encoding = new UTF8Encoding(false);
             MemoryStream stream = new MemoryStream();
-            StreamWriter writer = new StreamWriter(stream, Encoding.UTF8);
+            StreamWriter writer = new StreamWriter(stream, settings.Encoding);
             XmlWriter xmlWriter = XmlWriter.Create(writer, settings);
             doc.Save(xmlWriter);
             xmlWriter.Close();

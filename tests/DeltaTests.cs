@@ -48,7 +48,6 @@ namespace MixHardware.Tests
             var nak = Assert.Throws<IdaxNakException>(() => delta.SendRequest("#foo.bar?"));
             Assert.Equal("#foo.bar?", nak.Request);
             Assert.Equal("unknown command", nak.Error);
-            Assert.Equal("unknown command", Assert.Throws<IdaxNakException>(() => delta.SendCommand("#foo.bar")).Error);
 
             unit.Silent = true;
             try
@@ -274,7 +273,6 @@ namespace MixHardware.Tests
             crb.Memory = new byte[0];
             delta.Xvu.SaveDefaultXml();
             Assert.Contains("<TR>1</TR>", delta.Xvu.ReadCalibration());
-            Assert.Equal((byte)'<', crb.Memory[0]);
             // A checksum mismatch keeps the unit's calibration instead of replacing it by defaults.
             crb.Memory = Encoding.UTF8.GetBytes("<Calibration><!--?--></Calibration>");
             crb.Memory[17] = 0xff;

@@ -10,7 +10,7 @@ namespace MixHardware
     /// </summary>
     public class AsyncSerialPort : SerialPort
     {
-        BackgroundWorker openWorker = new BackgroundWorker();
+        BackgroundWorker openWorker;
 
         /// <summary>
         /// The exception thrown in Open attempt

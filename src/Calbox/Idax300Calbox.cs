@@ -264,9 +264,9 @@ namespace MixHardware.Calbox
             {
                 // The relative Data folder is chosen only when IdaxCalbox.xml exists there and none
                 // exists in the shared folder, as Load chooses it.
-                if (File.Exists("Data" + Path.DirectorySeparatorChar + DefaultFile) && !DefaultFileExists())
+                string dirName = "Data" + Path.DirectorySeparatorChar;
+                if (File.Exists(dirName + DefaultFile) && !DefaultFileExists())
                 {
-                    string dirName = "Data" + Path.DirectorySeparatorChar;
                     fileName = dirName + DefaultFile;
                 }
                 else

@@ -13,19 +13,19 @@ namespace MixHardware
         /// <returns></returns>
         public static string Decode(StringBuilder data)
         {
-            string encodedString = null;
-            byte[] base64;
+            string decodedString = null;
+            byte[] bytes;
             try
             {
                 // Any decoding failure, bad Base64 or a null builder's call, is swallowed and
                 // gives null.
-                base64 = Convert.FromBase64String(data.ToString());
-                encodedString = Encoding.UTF8.GetString(base64);
+                bytes = Convert.FromBase64String(data.ToString());
+                decodedString = Encoding.UTF8.GetString(bytes);
             }
             catch (Exception)
             { }
 
-            return encodedString;
+            return decodedString;
         }
 
 

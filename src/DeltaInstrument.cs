@@ -75,9 +75,9 @@ namespace MixHardware
                 btn0 = false;
                 btn1 = false;
                 beacon = false;
-                foreach (var _s in lines)
+                foreach (var line in lines)
                 {
-                    var s = _s.Trim().ToLower();
+                    var s = line.Trim().ToLower();
                     // This is a separate if, not part of the else chain, because "interlock" and
                     // the named sources never equal the same line.
                     if (s == "interlock")

@@ -40,8 +40,8 @@ namespace MixHardware
         public static void Test(Version required, IdaxPlatform instr)
         {
             Version deviceConfigVersion;
-            String versionString, serialHvu, serialVax;
-            instr.GetVersion(out deviceConfigVersion, out versionString, out serialHvu, out serialVax);
+            String config, tag, buildConfig;
+            instr.GetVersion(out deviceConfigVersion, out config, out tag, out buildConfig);
             if (deviceConfigVersion == null)
                 throw new IdaxIncompatibleException(required, instr);
             if (deviceConfigVersion < required)

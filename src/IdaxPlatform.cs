@@ -31,7 +31,7 @@ namespace MixHardware
         private const string AckReply = "#ACK";
         private const string NakReply = "#NAK";
 
-        private const int FlashCount = 4;
+        private const int LastFlashIndex = 4;
 
         private bool cancelWait;
         private List<Device> devices;
@@ -825,8 +825,8 @@ namespace MixHardware
         {
             FlashData data = new FlashData();
 
-            // Indexes 0 to FlashCount inclusive are read, so there are five files.
-            for (int index = 0; index <= FlashCount; index++)
+            // Indexes 0 to LastFlashIndex inclusive are read, so there are five files.
+            for (int index = 0; index <= LastFlashIndex; index++)
             {
                 try
                 {
@@ -998,7 +998,7 @@ namespace MixHardware
 
             if (force)
             {
-                for (int index = 0; index <= FlashCount; index++)
+                for (int index = 0; index <= LastFlashIndex; index++)
                 {
                     // Empty or absent entries are skipped, so this never erases a file on the
                     // unit.

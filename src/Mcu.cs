@@ -61,7 +61,7 @@ namespace MixHardware
             updater.ReportProgress(1000);
 
             // Get the code and MD5 checksum of it.
-            StringBuilder dataReceived = new StringBuilder();
+            StringBuilder code = new StringBuilder();
             StringBuilder codeChecksum = new StringBuilder();
             string readLine;
 
@@ -75,7 +75,7 @@ namespace MixHardware
             while (sr.Peek() >= 0)
             {
                 readLine = sr.ReadLine();
-                dataReceived.AppendLine(readLine);
+                code.AppendLine(readLine);
                 codeChecksum.Append(readLine);
             }
 
@@ -89,7 +89,7 @@ namespace MixHardware
             // percent sign.
             request.Append("#" + Name + ".fwupgrade");
             request.Append("\r" + md5);
-            request.Append("\r" + dataReceived);
+            request.Append("\r" + code);
             request.Append("%");
 
             string reply;

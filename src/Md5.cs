@@ -10,14 +10,14 @@ namespace MixHardware
         /// </summary>
         public static string GetMD5(byte[] data)
         {
-            MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
-            byte[] bs = x.ComputeHash(data);
-            string s = string.Empty;
-            for (int i = 0; i < bs.Length; i++)
+            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+            byte[] hash = md5.ComputeHash(data);
+            string hex = string.Empty;
+            for (int i = 0; i < hash.Length; i++)
             {
-                s = s + bs[i].ToString("x2").ToLower();
+                hex = hex + hash[i].ToString("x2");
             }
-            return s;
+            return hex;
         }
 
         public static string GetMD5(string data)

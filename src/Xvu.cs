@@ -228,16 +228,16 @@ namespace MixHardware
                         settings.NewLineChars = "\r\n";
                         settings.NewLineHandling = NewLineHandling.Replace;
                         settings.Encoding = new System.Text.UTF8Encoding(false);
-                        MemoryStream memart = new MemoryStream();
-                        StreamWriter sw = new StreamWriter(memart, settings.Encoding);
+                        MemoryStream stream = new MemoryStream();
+                        StreamWriter sw = new StreamWriter(stream, settings.Encoding);
                         #region Write XML to file
                         XmlWriter xw = XmlWriter.Create(sw, settings);
                         doc.Save(xw);
-                        // Closing the writer flushes it into memart. ToArray still works on a
+                        // Closing the writer flushes it into stream. ToArray still works on a
                         // closed MemoryStream.
                         xw.Close();
                         #endregion
-                        WriteCalibration(new System.Text.UTF8Encoding().GetString(memart.ToArray()));
+                        WriteCalibration(new System.Text.UTF8Encoding().GetString(stream.ToArray()));
                 }
 
                 public void WriteCalibration(string data)

@@ -191,9 +191,9 @@ namespace MixHardware.Calbox
 
                 try
                 {
-                    string TR = nav.SelectSingleNode("//Transformer/TR").Value;
+                    string ratio = nav.SelectSingleNode("//Transformer/TR").Value;
 
-                    this.TR = Double.Parse(TR, CultureInfo.InvariantCulture);
+                    this.TR = Double.Parse(ratio, CultureInfo.InvariantCulture);
                 }
                 catch (Exception ex)
                 {
@@ -280,9 +280,9 @@ namespace MixHardware.Calbox
             {
                 XmlElement xgate = CalboxXmlDoc.CreateElement(gate.Name);
 
-                XmlElement xnome = CalboxXmlDoc.CreateElement("Nominal");
-                xnome.InnerText = gate.NominalValue.ToString(CultureInfo.InvariantCulture);
-                xgate.AppendChild(xnome);
+                XmlElement xnominal = CalboxXmlDoc.CreateElement("Nominal");
+                xnominal.InnerText = gate.NominalValue.ToString(CultureInfo.InvariantCulture);
+                xgate.AppendChild(xnominal);
 
                 XmlElement xreal = CalboxXmlDoc.CreateElement("Real");
                 xreal.InnerXml = gate.Value.ToString(CultureInfo.InvariantCulture);

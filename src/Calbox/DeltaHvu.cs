@@ -76,9 +76,9 @@ namespace MixHardware.Calbox
 
                 try
                 {
-                    string TR = nav.SelectSingleNode("//Transformer/TR").Value;
+                    string ratio = nav.SelectSingleNode("//Transformer/TR").Value;
 
-                    this.TR = Double.Parse(TR, CultureInfo.InvariantCulture);
+                    this.TR = Double.Parse(ratio, CultureInfo.InvariantCulture);
                 }
                 catch (Exception ex)
                 {

@@ -214,8 +214,8 @@ namespace MixHardware.Calbox
             }
             try
             {
-                XPathDocument documnet = new XPathDocument(fileName);
-                navigator = documnet.CreateNavigator();
+                XPathDocument document = new XPathDocument(fileName);
+                navigator = document.CreateNavigator();
 
                 // A missing Serial or gate node gives null, so .Value throws and the load is
                 // reported as an IOException.

@@ -180,8 +180,7 @@ namespace MixHardware
 
             public void SetControlBoxSerial(String serial)
             {
-                String dummy;
-                SendRequest("#sys.setserial=" + serial, out dummy);
+                SendRequest("#sys.setserial=" + serial);
             }
 
             /// <summary>

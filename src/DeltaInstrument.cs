@@ -171,8 +171,7 @@ namespace MixHardware
             public void SetControlBoxSerial(String serial)
             {
                 IdaxIncompatibleException.Test(MinDeviceConfigVersion, this);
-                String dummy;
-                SendRequest("#sys.setserial=" + serial, out dummy);
+                SendRequest("#sys.setserial=" + serial);
             }
 
             public override String AmxUpdate(String fileName, BackgroundWorker backgroundWorker)

@@ -121,8 +121,7 @@ namespace MixHardware
                 {
                         IdaxIncompatibleException.Test(MinDeviceConfigVersion, Instr);
 
-                        string reply;
-                        Instr.SendRequest("#sys.setxvuserial=" + serial, out reply);
+                        Instr.SendRequest("#sys.setxvuserial=" + serial);
                 }
 
                 /// <summary>
@@ -198,7 +197,6 @@ namespace MixHardware
                         try
                         {
                                 MemoryStream m = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(result));
-                                doc = new System.Xml.XmlDocument();
                                 doc.Load(m);
                         }
                         catch (Exception ex)

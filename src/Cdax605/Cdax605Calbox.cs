@@ -13,12 +13,12 @@ namespace MixHardware.Cdax605
     {
         public override string Name
         {
-            get { return ("CDAX 605"); }
+            get { return "CDAX 605"; }
         }
 
         public override string LongName
         {
-            get { return ("CDAX 605 Calibration"); }
+            get { return "CDAX 605 Calibration"; }
         }
 
         public Cdax605Calbox(Cdax605Instrument instr) : base(instr)

@@ -7,10 +7,10 @@ namespace MixHardware
     {
         #region Constructor
         /// <summary>
-        /// Copy constructor.
+        /// Initializes a new instance of the <see cref="Amx"/> class.
         /// </summary>
         /// <param name="instr">IDAX instrument</param>
-        /// <param name="name">Name of the MCU e.g. 'AMX-2.0'.</param>
+        /// <param name="name">Name of the MCU e.g. 'amx'.</param>
         public Amx(IdaxPlatform instr, string name)
             : base(instr, name)
         {

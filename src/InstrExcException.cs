@@ -14,7 +14,7 @@ namespace MixHardware
 
         #region Constructor
         /// <summary>
-        /// Copy constructor.
+        /// Initializes a new instance of the <see cref="InstrExcException"/> class.
         /// </summary>
         /// <param name="request">Voltage pattern loading request.</param>
         /// <param name="error">Error response to the loading request.</param>

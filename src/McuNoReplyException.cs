@@ -9,7 +9,7 @@ namespace MixHardware
     {
         #region Constructor
         /// <summary>
-        /// Copy constructor.
+        /// Initializes a new instance of the <see cref="McuNoReplyException"/> class.
         /// </summary>
         /// <param name="request">No reply request.</param>
         /// <param name="error">Error response of the request.</param>
@@ -27,7 +27,7 @@ namespace MixHardware
     {
         #region Constructor
         /// <summary>
-        /// Copy constructor.
+        /// Initializes a new instance of the <see cref="AmxNoReplyException"/> class.
         /// </summary>
         /// <param name="request">No reply request.</param>
         /// <param name="error">Error response of the request.</param>

@@ -40,7 +40,7 @@ namespace MixHardware
 
         #region Constructor
         /// <summary>
-        /// Copy constructor.
+        /// Initializes a new instance of the <see cref="McuPingException"/> class.
         /// </summary>
         /// <param name="request">Ping request.</param>
         /// <param name="error">Error response of the ping on a write/ request.</param>

@@ -9,7 +9,7 @@ namespace MixHardware
     {
         #region Constructor
         /// <summary>
-        /// Copy constructor.
+        /// Initializes a new instance of the <see cref="McuVersionException"/> class.
         /// </summary>
         /// <param name="request">Version request.</param>
         /// <param name="error">Error response of the request.</param>
@@ -27,7 +27,7 @@ namespace MixHardware
     {
         #region Constructor
         /// <summary>
-        /// Copy constructor.
+        /// Initializes a new instance of the <see cref="AmxVersionException"/> class.
         /// </summary>
         /// <param name="request">Version request.</param>
         /// <param name="error">Error response of the request.</param>

@@ -110,8 +110,7 @@ namespace MixHardware
         }
 
         /// <summary>
-        /// Closes the port connection, sets the IsOpen property to false, 
-        /// and sets the IDataReceived property to null.
+        /// Closes the port connection.
         /// </summary>
         /// <returns>True if port has been closed successfully.</returns>
         public virtual bool Close()

@@ -23,7 +23,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job13_AnswersItsOwnCalls()
+        public void AnswersItsOwnCalls()
         {
             Assert.True(cdax.IsAlive());
             unit.Silent = true;
@@ -46,7 +46,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job10_UpdatesBothAmxModules()
+        public void UpdatesBothAmxModules()
         {
             var worker = new BackgroundWorker { WorkerReportsProgress = true };
             string file = Path.GetTempFileName();
@@ -60,7 +60,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job14_NamesItsBoxAndLooksForTheDefaultFile()
+        public void NamesItsBoxAndLooksForTheDefaultFile()
         {
             var box = new Cdax605Calbox(cdax);
             Assert.Equal("CDAX 605", box.Name);

@@ -15,7 +15,7 @@ namespace MixHardware.Tests
     public class ConnectTests
     {
         [Fact]
-        public void Job01_OpensEachModelProbesItsModulesAndShutsDown()
+        public void OpensEachModelProbesItsModulesAndShutsDown()
         {
             foreach (string config in new[] { "delta4", "idax3", "cdax605" })
             {
@@ -50,7 +50,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job02_ListsThePortsTheDriversRegistered()
+        public void ListsThePortsTheDriversRegistered()
         {
             string systemPort = SerialPort.GetPortNames().First();
             const string ftdi = "SYSTEM\\CurrentControlSet\\Enum\\FTDIBUS";
@@ -86,7 +86,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job15_OpensAPortWithinASecond()
+        public void OpensAPortWithinASecond()
         {
             using (var unit = new InstrumentStandIn("delta4", "2.0-600"))
             using (var port = new AsyncSerialPort("/dev/ttyMissing", 921600, Parity.None, 8, StopBits.One))

@@ -28,7 +28,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job03_SendsCommandsAndRequestsAndTypesTheReplies()
+        public void SendsCommandsAndRequestsAndTypesTheReplies()
         {
             delta.SendCommand("#RST");
             delta.SendRequest("#RST");
@@ -81,7 +81,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job04_IdentifiesTheFirmware()
+        public void IdentifiesTheFirmware()
         {
             Assert.Equal(new Version(2, 0, 600), delta.GetVersion());
             IdaxPlatform.InstrumentEnum model;
@@ -99,7 +99,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job05_MeasuresPerChannelAndChecksTheUnit()
+        public void MeasuresPerChannelAndChecksTheUnit()
         {
             MeasResults results = delta.DspMeas(0.5);
             Assert.Equal(50, results.Freq);
@@ -127,7 +127,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job06_WritesTheCalibrationDocumentWithItsDateAndDefaults()
+        public void WritesTheCalibrationDocumentWithItsDateAndDefaults()
         {
             crb.Config = 0xa0;
             crb.Memory = new byte[0];
@@ -144,7 +144,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job07_BacksUpAndRestoresTheFlash()
+        public void BacksUpAndRestoresTheFlash()
         {
             delta.WriteFlash("<a>one</a>", 1);
             delta.WriteFlash("two", 2);
@@ -211,7 +211,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job08_KeepsNetworkAndOptionSettings()
+        public void KeepsNetworkAndOptionSettings()
         {
             delta.SetIPConfig(IPAddress.Parse("10.4.5.6"), IPAddress.Parse("255.255.0.0"), IPAddress.Parse("10.4.0.1"));
             IPAddress address, netmask, gateway;
@@ -231,7 +231,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job10_PingsAndUpdatesTheAmx()
+        public void PingsAndUpdatesTheAmx()
         {
             Assert.True(delta.Amx.Ping());
             Assert.Equal("1.4-12", delta.Amx.GetVersion());
@@ -257,7 +257,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job11_ConfiguresTheXvuAndKeepsItsMemory()
+        public void ConfiguresTheXvuAndKeepsItsMemory()
         {
             crb.Config = 0xa0;
             Assert.Equal(Xvu.XvuConfig.DeltaHvu, delta.Xvu.GetConfig());
@@ -323,7 +323,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job12_ChecksInterlockAndTripAndKeepsTheControlBoxSerial()
+        public void ChecksInterlockAndTripAndKeepsTheControlBoxSerial()
         {
             unit.Status = new List<string> { "Interlock", "interlock_btn1" };
             bool btn0, btn1, beacon;
@@ -358,7 +358,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job14_KeepsCal4000AndHvuDataInTheXvu()
+        public void KeepsCal4000AndHvuDataInTheXvu()
         {
             crb.Config = 0xa1;
             crb.Memory = new byte[0];

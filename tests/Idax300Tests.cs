@@ -55,7 +55,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job14_KeepsCal300DataInAFileAndTheCalibrationDocument()
+        public void KeepsCal300DataInAFileAndTheCalibrationDocument()
         {
             var box = new Idax300Calbox(idax) { Serial = "C300-1" };
             Idax300Calbox.R1.Value = 100.2;

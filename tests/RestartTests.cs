@@ -25,7 +25,7 @@ namespace MixHardware.Tests
         }
 
         [Fact]
-        public void Job09_RestartsAndLoadsFirmwareThroughTheBootloader()
+        public void RestartsAndLoadsFirmwareThroughTheBootloader()
         {
             delta.Restart();
             delta.WaitForRestart();
